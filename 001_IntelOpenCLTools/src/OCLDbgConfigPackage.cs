@@ -90,6 +90,12 @@ namespace Intel.OpenCL.Tools
 
                 oleMenuCommandService.AddCommand(configWindowCommand);
 
+                // Now create the toolbar commands: the Enable toggle and the work item combo.
+                oleMenuCommandService.AddCommand(new OleMenuCommand(new EventHandler(ToolBarEnableCommandCallback),
+                            new CommandID(GuidsList.guidOclDbgCmdSet, (int)PkgCmdIDList.cmdidToolBarEnable)));
+                oleMenuCommandService.AddCommand(new OleMenuCommand(new EventHandler(OnMenuOclWICombo),
+                            new CommandID(GuidsList.guidOclDbgCmdSet, (int)PkgCmdIDList.cmdidOclWICombo)));
+
                 // Settings load only if the menu service was found, so without that service the
                 // configuration keeps its default values.
                 config.LoadSettings();
