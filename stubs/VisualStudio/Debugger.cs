@@ -148,11 +148,17 @@ namespace VisualStudioStandIn
         {
             Guid wanted = iid;
             ppv = IntPtr.Zero;
-            if (wanted != VSConstants.IID_IUnknown && !Array.Exists(instances[self].interfaces, t => t.GUID == wanted))
+            if (wanted != VSConstants.IID_IUnknown && !Array.Exists(Get(self).interfaces, t => t.GUID == wanted))
                 return VSConstants.E_NOINTERFACE;
             AddRef(self);
             ppv = self;
             return VSConstants.S_OK;
+        }
+
+        static Instance Get(IntPtr self)
+        {
+            lock (instances)
+                return instances[self];
         }
 
         static int AddRef(IntPtr self)
@@ -179,7 +185,7 @@ namespace VisualStudioStandIn
         {
             // AD_PROCESS_ID: ProcessIdType AD_PROCESS_ID_SYSTEM, then dwProcessId.
             Marshal.WriteInt32(pProcessId, 0, (int)enum_AD_PROCESS_ID.AD_PROCESS_ID_SYSTEM);
-            Marshal.WriteInt32(pProcessId, 4, (int)instances[self].pid);
+            Marshal.WriteInt32(pProcessId, 4, (int)Get(self).pid);
             return VSConstants.S_OK;
         }
     }

@@ -112,8 +112,9 @@ namespace VisualStudioStandIn
             }
             if (name == "debug" || name == "debug-without-opencl")
             {
-                Debugger.Begin(uint.Parse(text), name == "debug");
-                Debugger.End(uint.Parse(text));
+                uint pid = uint.Parse(text);
+                Debugger.Begin(pid, name == "debug");
+                Debugger.End(pid);
                 return null;
             }
             CommandID command;
