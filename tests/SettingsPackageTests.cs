@@ -148,7 +148,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SettingsAreSavedWhenThePackageIsFinalizedAndReadBackByTheNextLoad()
+        public void SettingsAreSavedWhenThePackageIsClosedAndReadBackByTheNextLoad()
         {
             fx.Invoke(() =>
             {
@@ -157,7 +157,7 @@ namespace Tests
                 {
                     config.wX = 4;
                     config.UseCustomPort = true;
-                });
+                }, () => Assert.Equal("4", new RegistryHelper().Read("CL_CONFIG_DBG_WX")));
                 Assert.Equal("4", new RegistryHelper().Read("CL_CONFIG_DBG_WX"));
 
                 config.wX = 0;
@@ -171,9 +171,10 @@ namespace Tests
         // Kept loaded, so that its finalizer saves nothing over the values of later tests.
         static OCLDbgConfigPackage nextLoad;
 
-        static void LoadAndFinalize(Action whileLoaded)
+        static void LoadAndFinalize(Action whileLoaded, Action whenClosed)
         {
             WeakReference package = LoadAndClose(whileLoaded);
+            whenClosed();
             for (int i = 0; i < 10 && package.IsAlive; i++)
             {
                 GC.Collect();

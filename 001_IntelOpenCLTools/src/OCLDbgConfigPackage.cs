@@ -50,13 +50,21 @@ namespace Intel.OpenCL.Tools
 
         #region Initialization
         /// <summary>
-        /// Settings are saved only in the finalizer, so they are written only when the package is
-        /// collected, on the finalizer thread, and may be skipped if the process ends first.
+        /// Settings are saved again when the package is collected, on the finalizer thread.
         /// </summary>
         ~OCLDbgConfigPackage()
         {
             System.Diagnostics.Trace.WriteLine(string.Format(System.Globalization.CultureInfo.CurrentCulture, "Entering destructor for: {0}", this.ToString()));
             config.SaveSettings();
+        }
+
+        /// <summary>
+        /// Visual Studio closes the package when it shuts down; the settings are saved then.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            config.SaveSettings();
+            base.Dispose(disposing);
         }
 
         /// <summary>

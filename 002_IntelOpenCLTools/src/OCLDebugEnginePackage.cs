@@ -56,6 +56,7 @@ namespace Intel.OpenCL.Tools
                 {
                     string text;
                     shell.GetErrorInfo(out text);
+                    Logger.log("Error: LaunchDebugTargets2 returned " + result + ": " + text);
                     return;
                 }
             }
@@ -169,8 +170,9 @@ namespace Intel.OpenCL.Tools
                     SessionEndedEvent.Set();
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Logger.log("Error: " + e);
             }
             finally
             {

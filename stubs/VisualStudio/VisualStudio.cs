@@ -157,12 +157,8 @@ namespace VisualStudioStandIn
         static void Main(string[] args)
         {
             Start(args);
-            // The package saves its settings in its finalizer.
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         static void Start(string[] args)
         {
             VisualStudio vs = new VisualStudio();
