@@ -50,7 +50,7 @@ namespace Intel.OpenCL.Tools
 
         #region Initialization
         /// <summary>
-        /// Settings are saved again when the package is collected, on the finalizer thread.
+        /// Saves the settings, on the finalizer thread, of a package collected without being closed.
         /// </summary>
         ~OCLDbgConfigPackage()
         {
@@ -59,11 +59,13 @@ namespace Intel.OpenCL.Tools
         }
 
         /// <summary>
-        /// Visual Studio closes the package when it shuts down; the settings are saved then.
+        /// Visual Studio closes the package when it shuts down; the settings are saved then, so the
+        /// finalizer need not save them again.
         /// </summary>
         protected override void Dispose(bool disposing)
         {
             config.SaveSettings();
+            GC.SuppressFinalize(this);
             base.Dispose(disposing);
         }
 

@@ -156,11 +156,6 @@ namespace VisualStudioStandIn
         [STAThread]
         static void Main(string[] args)
         {
-            Start(args);
-        }
-
-        static void Start(string[] args)
-        {
             VisualStudio vs = new VisualStudio();
             vs.Load<OCLDbgConfigPackage>();
             vs.Load<OCLDebugEnginePackage>();
