@@ -86,15 +86,15 @@ namespace Intel.OpenCL.Tools
             if (null != oleMenuCommandService)
             {
                 // Now create the command for the menu item.
-                CommandID cmdidOCLDbgConfigContainer = new CommandID(GuidsList.guidOclDbgCmdSet, ((int)PkgCmdIDList.cmdidConfigDialog));
+                CommandID cmdidConfigDialog = new CommandID(GuidsList.guidOclDbgCmdSet, PkgCmdIDList.cmdidConfigDialog);
 
                 MenuCommand oclDbgConfigDialogCommand = new OleMenuCommand(
-                            new EventHandler(ShowConfigDialogCommandCallback), cmdidOCLDbgConfigContainer);
+                            new EventHandler(ShowConfigDialogCommandCallback), cmdidConfigDialog);
 
                 oleMenuCommandService.AddCommand(oclDbgConfigDialogCommand);
 
                 // Now create the command that shows the tool window.
-                CommandID cmdidConfigWindow = new CommandID(GuidsList.guidOclDbgCmdSet, (int)PkgCmdIDList.cmdidConfigWindow);
+                CommandID cmdidConfigWindow = new CommandID(GuidsList.guidOclDbgCmdSet, PkgCmdIDList.cmdidConfigWindow);
                 MenuCommand configWindowCommand = new OleMenuCommand(
                             new EventHandler(ConfigWindowCommandCallback), cmdidConfigWindow);
 
@@ -102,9 +102,9 @@ namespace Intel.OpenCL.Tools
 
                 // Now create the toolbar commands: the Enable toggle and the work item combo.
                 oleMenuCommandService.AddCommand(new OleMenuCommand(new EventHandler(ToolBarEnableCommandCallback),
-                            new CommandID(GuidsList.guidOclDbgCmdSet, (int)PkgCmdIDList.cmdidToolBarEnable)));
+                            new CommandID(GuidsList.guidOclDbgCmdSet, PkgCmdIDList.cmdidToolBarEnable)));
                 oleMenuCommandService.AddCommand(new OleMenuCommand(new EventHandler(OnMenuOclWICombo),
-                            new CommandID(GuidsList.guidOclDbgCmdSet, (int)PkgCmdIDList.cmdidOclWICombo)));
+                            new CommandID(GuidsList.guidOclDbgCmdSet, PkgCmdIDList.cmdidOclWICombo)));
 
                 // Settings load only if the menu service was found, so without that service the
                 // configuration keeps its default values.
