@@ -38,8 +38,8 @@ namespace Intel.OpenCL.Tools
             Logger.log("created event " + icldbgEvent);
 
             // The array order fixes the result: 0 means the process signalled, 1 means the session
-            // ended first; -1 waits with no timeout.
-            int eventRecieved = NamedEvent.WaitAny(new NamedEvent[] { icldbgEvent, SessionEndedEvent }, -1);
+            // ended first; the wait has no timeout.
+            int eventRecieved = NamedEvent.WaitAny(new NamedEvent[] { icldbgEvent, SessionEndedEvent }, System.Threading.Timeout.Infinite);
 
             if (eventRecieved == 0)
             {
@@ -52,7 +52,7 @@ namespace Intel.OpenCL.Tools
                 // The 1 is the number of targets in processInfo.
                 int result = debugger.LaunchDebugTargets2(1, iocdbgProcess.processInfo);
 
-                if (0 != result)
+                if (VSConstants.S_OK != result)
                 {
                     string text;
                     shell.GetErrorInfo(out text);
