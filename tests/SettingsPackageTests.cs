@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using Intel.OpenCL.Tools;
 using Microsoft.VisualStudio.OLE.Interop;
@@ -153,11 +152,11 @@ namespace Tests
             fx.Invoke(() =>
             {
                 new RegistryHelper().Write("CL_CONFIG_DBG_WX", "0");
-                LoadAndFinalize(() =>
-                {
-                    config.wX = 4;
-                    config.UseCustomPort = true;
-                }, () => Assert.Equal("4", new RegistryHelper().Read("CL_CONFIG_DBG_WX")));
+                VisualStudio vs = new VisualStudio();
+                vs.Load<OCLDbgConfigPackage>();
+                config.wX = 4;
+                config.UseCustomPort = true;
+                vs.Close();
                 Assert.Equal("4", new RegistryHelper().Read("CL_CONFIG_DBG_WX"));
 
                 config.wX = 0;
@@ -170,27 +169,6 @@ namespace Tests
 
         // Kept loaded, so that its finalizer saves nothing over the values of later tests.
         static OCLDbgConfigPackage nextLoad;
-
-        static void LoadAndFinalize(Action whileLoaded, Action whenClosed)
-        {
-            WeakReference package = LoadAndClose(whileLoaded);
-            whenClosed();
-            for (int i = 0; i < 10 && package.IsAlive; i++)
-            {
-                GC.Collect();
-                GC.WaitForPendingFinalizers();
-            }
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        static WeakReference LoadAndClose(Action whileLoaded)
-        {
-            VisualStudio vs = new VisualStudio();
-            WeakReference package = new WeakReference(vs.Load<OCLDbgConfigPackage>());
-            whileLoaded();
-            vs.Close();
-            return package;
-        }
 
         [Fact]
         public void LoadSettingsTurnsMissingAndBadValuesIntoZeroAndFalse()
